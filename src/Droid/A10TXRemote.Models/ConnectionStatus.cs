@@ -1,0 +1,12 @@
+namespace A10TXRemote.Models
+{
+    public enum ConnectionStatus
+    {
+        NoDevice,
+        Scanning,
+        IdentifyingDevice,
+        Connecting,
+        Authenticating,
+        Connected
+    }
+}

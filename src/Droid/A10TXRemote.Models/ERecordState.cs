@@ -1,0 +1,14 @@
+namespace A10TXRemote.Models
+{
+    public enum ERecordState
+        : byte
+    {
+        NoCardDetected = 0,
+        RecordOff = 1,
+        StartRecording = 2,
+        RecordOn = 3,
+        RecordClosing = 4,
+        DiskFull = 5,
+        RestartRecording = 6,
+    }
+}
