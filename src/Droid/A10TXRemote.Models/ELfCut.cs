@@ -16,6 +16,7 @@ namespace A10TXRemote.Models
         [Description("100 Hz")]
         HundredHz,
         [Description("200 Hz")]
-        TwoHundredHz
+        TwoHundredHz,
+        Max = TwoHundredHz
     }
 }

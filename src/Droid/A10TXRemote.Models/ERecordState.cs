@@ -10,5 +10,7 @@ namespace A10TXRemote.Models
         RecordClosing = 4,
         DiskFull = 5,
         RestartRecording = 6,
+        Unknown = NoCardDetected,
+        StopRecording = RestartRecording,
     }
 }

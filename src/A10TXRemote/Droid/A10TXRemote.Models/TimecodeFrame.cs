@@ -46,7 +46,8 @@ namespace A10TXRemote.Models
             get { return _framerate;  }
             set
             {
-                _framerate = value;
+                _framerate = value < EFrameRate.SMPTE_LAST ? value : EFrameRate.None;
+                if (_framerate == EFrameRate.None) return;
                 _fps = fpsMap[(byte)_framerate];
                 _msPerFrame = 1000 / _fps;
             }
@@ -61,6 +62,7 @@ namespace A10TXRemote.Models
         public void SetTimecode(int msSinceMidnight, EFrameRate framerate)
         {
             Framerate = framerate;
+            if (Framerate == EFrameRate.None) return;
 
             lastUpdated = DateTime.Now;
 

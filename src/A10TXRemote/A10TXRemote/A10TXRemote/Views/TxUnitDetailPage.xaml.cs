@@ -101,6 +101,7 @@ namespace A10TXRemote
 			if (!double.TryParse((sender as Entry).Text, out kHz))
 			{
 				(sender as Entry).Text = string.Empty;
+				return;
 			}
 			int newFreqHz = (int)(kHz * 1000d + 0.5);
 			viewModel.Unit.FrequencyHz = newFreqHz;

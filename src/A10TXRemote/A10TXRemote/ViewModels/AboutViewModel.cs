@@ -1,0 +1,6 @@
+namespace A10TXRemote.ViewModels
+{
+    public class AboutViewModel
+    {
+    }
+}
