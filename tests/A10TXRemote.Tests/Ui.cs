@@ -24,6 +24,7 @@ namespace A10TXRemote.Tests
         {
             Environment.SetEnvironmentVariable("A10TX_UNITS", Path.Combine(AppContext.BaseDirectory, "test-units.json"));
             Console.SetOut(Log);
+            ThreadPool.SetMinThreads(32, 32); // TxUnit waits for each readback on a pool thread
         }
 
         public static T Run<T>(Func<T> func)
