@@ -13,7 +13,7 @@ namespace BluetoothLE.Platform
     public class Adapter : IAdapter
     {
         readonly SynchronizationContext context;
-        readonly Dictionary<Guid, SimulatedDevice> seen = new Dictionary<Guid, SimulatedDevice>();
+        Dictionary<Guid, SimulatedDevice> seen = new Dictionary<Guid, SimulatedDevice>();
         Timer scanTimer;
 
         public Adapter(bool enabled)
@@ -35,7 +35,12 @@ namespace BluetoothLE.Platform
 
         public IEnumerable<IDevice> DiscoveredDevices
         {
-            get { lock (seen) return seen.Values.ToList(); }
+            get
+            {
+                var scan = seen;
+                lock (scan)
+                    return scan.Values.ToList();
+            }
         }
 
         internal void Raise(Action action) => context.Post(_ => action(), null);
@@ -43,11 +48,10 @@ namespace BluetoothLE.Platform
         public void StartScanningForDevices(string[] serviceUuids)
         {
             StopScanningForDevices();
-            lock (seen)
-                seen.Clear();
+            var scan = seen = new Dictionary<Guid, SimulatedDevice>();
             Console.WriteLine("[ble] scanning");
             if (serviceUuids.Contains(SimulatedUnit.ServiceUuid))
-                scanTimer = new Timer(_ => Advertise(), null, 0, 1000);
+                scanTimer = new Timer(_ => Advertise(scan), null, 0, 1000);
         }
 
         public void StopScanningForDevices()
@@ -56,19 +60,24 @@ namespace BluetoothLE.Platform
             scanTimer = null;
         }
 
-        void Advertise()
+        // One round of advertisements; none of them reaches the app once another scan has begun.
+        void Advertise(Dictionary<Guid, SimulatedDevice> scan)
         {
             foreach (var unit in SimulatedUnit.All.Where(u => u.OnAir))
             {
                 SimulatedDevice device;
-                lock (seen)
-                    if (!seen.TryGetValue(unit.Id, out device))
+                lock (scan)
+                    if (!scan.TryGetValue(unit.Id, out device))
                     {
-                        seen[unit.Id] = device = new SimulatedDevice(this, unit);
+                        scan[unit.Id] = device = new SimulatedDevice(this, unit);
                         Console.WriteLine("[ble] found " + unit.Name);
                     }
                 var data = new AdvertisementData { ServiceData = new Dictionary<string, byte[]> { ["0000180a-0000-1000-8000-00805f9b34fb"] = unit.Advertisement() } };
-                Raise(() => DeviceDiscovered?.Invoke(this, new DeviceDiscoveredEventArgs { Device = device, AdvertisementData = data }));
+                Raise(() =>
+                {
+                    if (scan == seen)
+                        DeviceDiscovered?.Invoke(this, new DeviceDiscoveredEventArgs { Device = device, AdvertisementData = data });
+                });
             }
         }
 

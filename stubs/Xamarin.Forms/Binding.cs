@@ -12,6 +12,17 @@ namespace Xamarin.Forms
         public string Path { get; set; } = ".";
         public BindingMode Mode { get; set; }
         public string StringFormat { get; set; }
+        public IValueConverter Converter { get; set; }
+    }
+
+    public interface IValueConverter
+    {
+        object Convert(object value, Type targetType, object parameter, CultureInfo culture);
+        object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture);
+    }
+
+    public class ResourceDictionary : Dictionary<string, object>
+    {
     }
 
     // One binding of a target's property: re-read whenever an object on the path raises PropertyChanged.
@@ -65,6 +76,8 @@ namespace Xamarin.Forms
                     lastProperty = value.GetType().GetProperty(name);
                     value = lastProperty?.GetValue(value);
                 }
+                if (binding.Converter != null)
+                    value = binding.Converter.Convert(value, targetProperty.PropertyType, null, CultureInfo.CurrentCulture);
                 if (binding.StringFormat != null && value != null)
                     value = string.Format(CultureInfo.InvariantCulture, binding.StringFormat, value);
                 applying = true;

@@ -51,6 +51,7 @@ namespace Xamarin.Forms
     public class VisualElement : Element
     {
         bool isEnabled = true, isVisible = true;
+        public ResourceDictionary Resources { get; } = new ResourceDictionary();
         public bool IsEnabled { get { return isEnabled; } set { Set(ref isEnabled, value); } }
         public bool IsVisible { get { return isVisible; } set { Set(ref isVisible, value); } }
 

@@ -72,7 +72,7 @@ namespace Xamarin.Forms.Xaml
                 }
                 var property = type.GetProperty(name);
                 if (attribute.Value.StartsWith("{Binding"))
-                    ((BindableObject)target).SetBinding(property, ParseBinding(attribute.Value));
+                    ((BindableObject)target).SetBinding(property, ParseBinding(attribute.Value, (VisualElement)root));
                 else
                     property.SetValue(target, ConvertText(attribute.Value, property.PropertyType));
             }
@@ -97,6 +97,8 @@ namespace Xamarin.Forms.Xaml
                         var created = Create(item, root);
                         if (property.GetValue(target) is IList list)
                             list.Add(created);
+                        else if (property.GetValue(target) is ResourceDictionary resources)
+                            resources[item.Attribute(XName.Get("Key", XamlNamespace)).Value] = created;
                         else
                             property.SetValue(target, created);
                         Adopt(target, created);
@@ -129,8 +131,8 @@ namespace Xamarin.Forms.Xaml
             return BindableObject.ConvertTo(text, type);
         }
 
-        // "{Binding Path, Mode=TwoWay, StringFormat='{0:P0}'}"
-        static Binding ParseBinding(string text)
+        // "{Binding Path, Mode=TwoWay, StringFormat='{0:P0}', Converter={StaticResource Key}}"
+        static Binding ParseBinding(string text, VisualElement root)
         {
             var binding = new Binding();
             var body = text.Substring("{Binding".Length, text.Length - "{Binding".Length - 1);
@@ -158,6 +160,8 @@ namespace Xamarin.Forms.Xaml
                     binding.Mode = (BindingMode)Enum.Parse(typeof(BindingMode), value);
                 else if (key == "StringFormat")
                     binding.StringFormat = value;
+                else if (key == "Converter")
+                    binding.Converter = (IValueConverter)root.Resources[value.Substring("{StaticResource".Length).TrimEnd('}').Trim()];
             }
             return binding;
         }

@@ -29,6 +29,8 @@ namespace A10TXRemote.Tests
 
         public static T Run<T>(Func<T> func)
         {
+            if (Thread.CurrentThread.Name == "UI")
+                return func();
             var done = new TaskCompletionSource<T>();
             Device.BeginInvokeOnMainThread(() =>
             {
