@@ -16,13 +16,12 @@ namespace Xamarin.Forms
         public string PropertyName { get; private set; }
         public Type ReturnType { get; private set; }
         public object DefaultValue { get; private set; }
-        public BindingMode DefaultBindingMode { get; private set; }
         internal CoerceValueDelegate CoerceValue;
 
         public static BindableProperty Create(string propertyName, Type returnType, Type declaringType, object defaultValue = null,
             BindingMode defaultBindingMode = BindingMode.OneWay, CoerceValueDelegate coerceValue = null)
         {
-            return new BindableProperty { PropertyName = propertyName, ReturnType = returnType, DefaultValue = defaultValue, DefaultBindingMode = defaultBindingMode, CoerceValue = coerceValue };
+            return new BindableProperty { PropertyName = propertyName, ReturnType = returnType, DefaultValue = defaultValue, CoerceValue = coerceValue };
         }
 
         // Converts a value of another simple type (a short into an int, a byte into an enum) to this property's type.

@@ -55,25 +55,13 @@ namespace Xamarin.Forms
         public bool IsEnabled { get { return isEnabled; } set { Set(ref isEnabled, value); } }
         public bool IsVisible { get { return isVisible; } set { Set(ref isVisible, value); } }
 
-        public event EventHandler<FocusEventArgs> Unfocused;
+        public event EventHandler Unfocused;
 
         // The renderer's entry for the user leaving the field.
         public void Unfocus()
         {
-            Unfocused?.Invoke(this, new FocusEventArgs(this, false));
+            Unfocused?.Invoke(this, EventArgs.Empty);
         }
-    }
-
-    public class FocusEventArgs : EventArgs
-    {
-        public FocusEventArgs(VisualElement visualElement, bool isFocused)
-        {
-            VisualElement = visualElement;
-            IsFocused = isFocused;
-        }
-
-        public VisualElement VisualElement { get; }
-        public bool IsFocused { get; }
     }
 
     public class View : VisualElement

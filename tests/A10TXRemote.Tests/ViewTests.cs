@@ -240,7 +240,7 @@ namespace A10TXRemote.Tests
         {
             var page = Open("Bravo");
             Ui.WaitFor(() => Text(page, "User") == "Ben" && Ui.Find<StackLayout>(page, "UserGroup").IsVisible, "the active user");
-            System.Threading.Thread.Sleep(300); // as in UnitConnectionTests: the repeated requests' answers come first
+            System.Threading.Thread.Sleep(4500); // as in UnitConnectionTests: the readback waits of connecting run out first
             Assert.False(Ui.Find<StackLayout>(page, "Frequency").IsVisible);
             Assert.False(page.FindByName<Entry>("XamlFriendlyName").IsEnabled);
             Tap(page, "NextUser");
