@@ -163,19 +163,10 @@ namespace Xamarin.Forms
 
     public class TabbedPage : Page
     {
-        Page currentPage;
-
         public IList<Page> Children { get; } = new ObservableCollection<Page>();
 
-        public Page CurrentPage
-        {
-            get { return currentPage ?? Children.FirstOrDefault(); }
-            set
-            {
-                currentPage = value;
-                SendAppearing();
-            }
-        }
+        // The selected tab: the first, as when the app starts.
+        public Page CurrentPage => Children.First();
 
         internal override Page VisiblePage => CurrentPage.VisiblePage;
     }
