@@ -47,6 +47,30 @@ namespace A10TXRemote.Tests
         }
 
         [Fact]
+        public void TimecodeKeepsPaceWithTheClockWhetherShownOftenOrSeldom()
+        {
+            var timecode = new TimecodeFrame();
+            timecode.SetTimecode(3600 * 1000, EFrameRate.SMPTE_25);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            void AssertFramesShown()
+            {
+                long before = clock.ElapsedMilliseconds;
+                var shown = timecode.ToString().Split(':');
+                long after = clock.ElapsedMilliseconds;
+                int frames = (int.Parse(shown[2]) * 25) + int.Parse(shown[3]) - 5;
+                Assert.InRange(frames, before * 25 / 1000, (after * 25 / 1000) + 1);
+            }
+            while (clock.ElapsedMilliseconds < 1000)
+            {
+                timecode.ToString();
+                System.Threading.Thread.Sleep(10);
+            }
+            AssertFramesShown();
+            System.Threading.Thread.Sleep(1500);
+            AssertFramesShown();
+        }
+
+        [Fact]
         public void NameIsCutToTwelveThenSanitised()
         {
             var unit = new TxUnit();
@@ -115,6 +139,8 @@ namespace A10TXRemote.Tests
         [InlineData("Frequency", false, new byte[] { 0x38, 0x30, 0x09, 4, 3 })]
         [InlineData("Gain", false, new byte[] { 20, 0, 1, 0, 0, 0, 0, 0, 40, 0, 0, 0 })]
         [InlineData("Gain", false, new byte[] { 20, 0, 7, 0, 0, 0, 0, 0, 40, 0, 0, 0, 1 })]
+        [InlineData("Gain", false, new byte[] { 20, 0, 4, 0, 0, 0, 0, 0, 40, 0, 0, 0, 1 })]
+        [InlineData("Gain", true, new byte[] { 20, 0, 3, 0, 0, 0, 0, 0, 40, 0, 0, 0, 1 })]
         [InlineData("RfPower", true, new byte[] { 3, 1 })]
         [InlineData("RfPower", false, new byte[] { 4, 1 })]
         [InlineData("RfPower", false, new byte[] { 3 })]
@@ -152,6 +178,19 @@ namespace A10TXRemote.Tests
             Assert.InRange(waited.ElapsedMilliseconds, 3900, 9000);
             Assert.Equal(2, lfCut.Writes.Count);
             Assert.Equal(new byte[] { 2 }, lfCut.Writes[1]);
+        }
+
+        [Fact]
+        public void QuickWritesThatAreReadBackAreNotSentAgain()
+        {
+            var unit = new TxUnit();
+            var lfCut = new SilentCharacteristic();
+            unit.DiscoveredCharacteristics["0000af38-0000-1000-8000-00805f9b34fb"] = lfCut;
+            Ui.Run(() => { unit.LfCut = ELfCut.SixtyHz; unit.LfCut = ELfCut.EightyHz; });
+            System.Threading.Thread.Sleep(100);
+            Ui.Run(() => Update(unit, "OnLfCutCharacteristicUpdated", 3));
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(2, lfCut.Writes.Count);
         }
 
         class SilentCharacteristic : ICharacteristic

@@ -84,7 +84,6 @@ namespace A10TXRemote.Tests
         {
             var bravo = Connect("Bravo");
             Ui.WaitFor(() => bravo.CurrentUGUser == "Ben" && bravo.UserGroupIsActive, "the active user");
-            Thread.Sleep(4500); // TxUnit's readback waits of the connect exchange, which re-send requests, run out first
             Assert.Equal(TxBusyStatus.NotBusy, bravo.TxBusyStatus);
 
             foreach (var (step, user) in new (bool next, string user)[] { (true, "Cal"), (true, "Cal"), (false, "Ben"), (false, "Ann"), (false, "Ann") })

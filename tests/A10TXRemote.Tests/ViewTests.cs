@@ -240,7 +240,6 @@ namespace A10TXRemote.Tests
         {
             var page = Open("Bravo");
             Ui.WaitFor(() => Text(page, "User") == "Ben" && Ui.Find<StackLayout>(page, "UserGroup").IsVisible, "the active user");
-            System.Threading.Thread.Sleep(4500); // as in UnitConnectionTests: the readback waits of connecting run out first
             Assert.False(Ui.Find<StackLayout>(page, "Frequency").IsVisible);
             Assert.False(page.FindByName<Entry>("XamlFriendlyName").IsEnabled);
             Tap(page, "NextUser");
@@ -271,6 +270,9 @@ namespace A10TXRemote.Tests
             var page = nav.CurrentPage;
             Assert.Equal((string.Empty, "000.000"), Ui.Run(() =>
                 (page.FindByName<Entry>("XamlFriendlyName").Text, page.FindByName<DoneEntry>("XamlFriendlyFrequency").Text)));
+
+            var noUnit = Ui.Run(() => new TxUnitDetailPage(new ViewModels.TxUnitDetailViewModel()));
+            Assert.Equal("000.000", noUnit.FindByName<DoneEntry>("XamlFriendlyFrequency").Text);
         }
     }
 }

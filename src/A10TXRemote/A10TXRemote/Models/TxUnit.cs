@@ -261,7 +261,7 @@ namespace A10TXRemote.Models
         public void OnGainCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
             CancelCharacteristicReadbackTimeout("da13af36-85ce-022f-75bf-f2bc0cae7f36");
-            if (e?.Value == null || e.Value.Length != 13 || !Enum.IsDefined(typeof(EFrequencyBand), e.Value[2]))
+            if (e?.Value == null || e.Value.Length != 13 || e.Value[2] > (byte)(EPad.Enabled | EPad.On))
                 return;
             GainMin = BitConverter.ToInt32(e.Value, 4);     // Store gain min/max in local fields so we don't implicitly reload the property store on every [PROP]Updated event
             GainMax = BitConverter.ToInt32(e.Value, 8);
@@ -1024,11 +1024,10 @@ namespace A10TXRemote.Models
             if (!characteristicReadbackResetEvents.ContainsKey(uuid))
                 while (!characteristicReadbackResetEvents.TryAdd(uuid, new ManualResetEventSlim(false)))
                     ;
-            await Task.Run(() =>
+            bool TimedOut = !await Task.Run(() =>
             {
                 return characteristicReadbackResetEvents[uuid].Wait(4000);
             });
-            bool TimedOut = !characteristicReadbackResetEvents[uuid].IsSet;
             characteristicReadbackResetEvents[uuid].Reset();
             if (TimedOut)
             {

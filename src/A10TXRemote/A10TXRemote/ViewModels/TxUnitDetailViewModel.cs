@@ -59,7 +59,7 @@ namespace A10TXRemote.ViewModels
 
         public TxUnitDetailViewModel(TxUnit item = null)
         {
-            Unit = item;
+            Unit = item ?? new TxUnit();
 
             Unit.PropertyChanged += updateFrequencyPickers;
             Unit.PropertyChanged += updateAdjustedGain;

@@ -37,6 +37,7 @@ namespace A10TXRemote.Models
         private static readonly UInt32[] fpsMap = new[] { (UInt32)24, (UInt32)24, (UInt32)25, (UInt32)30, (UInt32)30, (UInt32)30, (UInt32)30 };
 
         private DateTime lastUpdated;
+        private UInt32 framesSinceUpdate;
 
         private double _msPerFrame;
 
@@ -62,9 +63,10 @@ namespace A10TXRemote.Models
         public void SetTimecode(int msSinceMidnight, EFrameRate framerate)
         {
             Framerate = framerate;
+            framesSinceUpdate = 0;
             if (Framerate == EFrameRate.None) return;
 
-            lastUpdated = DateTime.Now;
+            lastUpdated = DateTime.UtcNow;
 
             UInt32 frames = TotalFrames(msSinceMidnight, framerate);
 
@@ -98,9 +100,12 @@ namespace A10TXRemote.Models
 
         public override string ToString()
         {
-            UInt32 elapsedFrames = TotalFrames((DateTime.Now - lastUpdated).Milliseconds, Framerate);
-            AddFrames(elapsedFrames);
-            lastUpdated = DateTime.Now;
+            UInt32 elapsedFrames = TotalFrames((int)(DateTime.UtcNow - lastUpdated).TotalMilliseconds, Framerate);
+            if (elapsedFrames > framesSinceUpdate)
+            {
+                AddFrames(elapsedFrames - framesSinceUpdate);
+                framesSinceUpdate = elapsedFrames;
+            }
 
             if (Framerate == EFrameRate.None)
             {
