@@ -77,7 +77,7 @@ namespace A10TXRemote
 			}
 
 			// Start the scanning
-			BTAdapter.StartScanningForDevices(new string[] { "da13f567-85ce-022f-75bf-f2bc0cae7f36" });
+			BTAdapter.StartScanningForDevices(new string[] { BeldeNexUUIDs.BeldeNexService });
 		}
 
 		private void HandleTimer()
@@ -151,14 +151,14 @@ namespace A10TXRemote
 			byte[] serviceData = null;
 			try
 			{
-				serviceData = ServiceData["0000180a-0000-1000-8000-00805f9b34fb"];
+				serviceData = ServiceData[BeldeNexUUIDs.DeviceInformationService];
 			}
 			catch (KeyNotFoundException)
 			{
 			}
 			try
 			{
-				serviceData = ServiceData["180a"];
+				serviceData = ServiceData[BeldeNexUUIDs.DeviceInformationServiceIOS];
 			}
 			catch (KeyNotFoundException)
 			{
@@ -274,40 +274,40 @@ namespace A10TXRemote
 			bool skipReadAndUpdates = false;
 			switch (charID)
 			{
-				case "00002a25-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.SerialNumber:
 					characteristic.ValueUpdated += ConnectedUnit.SerialNumberCharacteristicUpdated;
 					break;
-				case "00002a24-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.FriendlyLabel:
 					characteristic.ValueUpdated += ConnectedUnit.OnUnitNameLabelCharacteristicUpdated;
 					break;
-				case "da13af36-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.Gain:
 					characteristic.ValueUpdated += ConnectedUnit.OnGainCharacteristicUpdated;
 					break;
-				case "da13af39-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.RecordStatus:
 					characteristic.ValueUpdated += ConnectedUnit.OnRecordStatusCharacteristicUpdated;
 					break;
-				case "da13af35-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.Frequency:
 					characteristic.ValueUpdated += ConnectedUnit.OnFrequencyCharacteristicUpdated;
 					break;
-				case "da13af3c-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.RfPower:
 					characteristic.ValueUpdated += ConnectedUnit.OnRfPowerCharacteristicUpdated;
 					break;
-				case "da13af3b-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.LTCTimecode:
 					characteristic.ValueUpdated += ConnectedUnit.OnLTCTimecodeCharacteristicUpdated;
 					break;
-				case "00002a19-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.BatteryLevel:
 					characteristic.ValueUpdated += ConnectedUnit.OnBatteryLevelCharacteristicUpdated;
 					break;
-				case "0000af34-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.StandbyState:
 					characteristic.ValueUpdated += ConnectedUnit.OnStandbyStateCharacteristicUpdated;
 					break;
-				case "0000af38-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.LfCut:
 					characteristic.ValueUpdated += ConnectedUnit.OnLfCutCharacteristicUpdated;
 					break;
-				case "da13af3d-85ce-022f-75bf-f2bc0cae7f36":
+				case BeldeNexUUIDs.MuteState:
 					characteristic.ValueUpdated += ConnectedUnit.OnMuteStateCharacteristicUpdated;
 					break;
-				case "0000af36-0000-1000-8000-00805f9b34fb":
+				case BeldeNexUUIDs.UserGroups:
 					characteristic.ValueUpdated += ConnectedUnit.OnUserGroupCharacteristicUpdated;
 					skipReadAndUpdates = true; // this characteristic is write-only, so we never want to read it. Instead, we'll set our local copy by writting a value to it.
 					break;
@@ -331,7 +331,7 @@ namespace A10TXRemote
 		private void OnIdentifyModeCharacteristicDiscovered(object sender, CharacteristicDiscoveredEventArgs e)
 		{
 			// If the device hears us write to UUID "da132a06-85ce-022f-75bf-f2bc0cae7f36", it flashes its LED
-			if (e.Characteristic.Id.ToString() == "da132a06-85ce-022f-75bf-f2bc0cae7f36")
+			if (e.Characteristic.Id.ToString() == BeldeNexUUIDs.IdentifyDevice)
 			{
 				identifyCharacteristic = e.Characteristic;
 				identifyCharacteristic.ValueUpdated += OnIdentifyCharacteristicRead;

@@ -131,7 +131,7 @@ namespace A10TXRemote.Models
 
         public void OnUnitNameLabelCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("00002a24-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.FriendlyLabel);
             if (StringUtils.HasNonPrintableCharacters(StringUtils.BytesToSanitizedString(e.Value)))
                 return;
             SetValue(UnitNameLabelProperty, StringUtils.BytesToSanitizedString(e.Value));
@@ -158,7 +158,7 @@ namespace A10TXRemote.Models
                     byte[] ByteString = Encoding.UTF8.GetBytes(UnitNameLabel);
                     Array.Copy(ByteString, 0, ByteStringMaxLen, 0, ByteString.Length);
                     UnitNameLabelFresh = false;
-                    WriteCharacteristic("00002a24-0000-1000-8000-00805f9b34fb", ByteStringMaxLen);
+                    WriteCharacteristic(BeldeNexUUIDs.FriendlyLabel, ByteStringMaxLen);
                 }
             }
         }
@@ -203,7 +203,7 @@ namespace A10TXRemote.Models
 
         public void SerialNumberCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("00002a25-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.SerialNumber);
             if (StringUtils.HasNonPrintableCharacters(StringUtils.BytesToSanitizedString(e.Value)))
                 return;
             SerialNumber = StringUtils.BytesToSanitizedString(e.Value);
@@ -260,7 +260,7 @@ namespace A10TXRemote.Models
 
         public void OnGainCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af36-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.Gain);
             if (e?.Value == null || e.Value.Length != 13 || e.Value[2] > (byte)(EPad.Enabled | EPad.On))
                 return;
             GainMin = BitConverter.ToInt32(e.Value, 4);     // Store gain min/max in local fields so we don't implicitly reload the property store on every [PROP]Updated event
@@ -287,7 +287,7 @@ namespace A10TXRemote.Models
                 {
                     byte[] Arr = new byte[] { (byte)(Gain & 0xff), (byte)(Gain >> 8 & 0xff), (byte)Pad, 0x00 };
                     GainFresh = false;
-                    WriteCharacteristic("da13af36-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                    WriteCharacteristic(BeldeNexUUIDs.Gain, Arr);
                 }
             }
         }
@@ -304,7 +304,7 @@ namespace A10TXRemote.Models
                 {
                     byte[] Arr = new byte[] { (byte)(Gain & 0xff), (byte)(Gain >> 8 & 0xff), (byte)Pad, 0x00 };
                     GainFresh = false;
-                    WriteCharacteristic("da13af36-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                    WriteCharacteristic(BeldeNexUUIDs.Gain, Arr);
                 }
             }
         }
@@ -363,7 +363,7 @@ namespace A10TXRemote.Models
 
         public void OnFrequencyCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af35-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.Frequency);
             if (e?.Value == null || e.Value.Length < 5 || !Enum.IsDefined(typeof(EFrequencyBand), e.Value[4]) ||
                 !Enum.IsDefined(typeof(ERegionCodes), e.Value[3]))
                 return;
@@ -406,7 +406,7 @@ namespace A10TXRemote.Models
                 Arr[3] = 0x00;
                 Arr[4] = 0x00;
                 FrequencyFresh = false;
-                WriteCharacteristic("da13af35-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                WriteCharacteristic(BeldeNexUUIDs.Frequency, Arr);
             }
         }
 
@@ -456,7 +456,7 @@ namespace A10TXRemote.Models
 
         public void OnRfPowerCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af3c-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.RfPower);
             if (e?.Value == null || e.Value.Length != 2 || !Enum.IsDefined(typeof(ERfPower), e.Value[0]))
                 return;
             SetValue(RfPowerProperty, (ERfPower)e.Value[0]);
@@ -479,7 +479,7 @@ namespace A10TXRemote.Models
                     return;
                 byte[] Arr = new byte[] { (byte)RfPower };
                 RfPowerFresh = false;
-                WriteCharacteristic("da13af3c-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                WriteCharacteristic(BeldeNexUUIDs.RfPower, Arr);
             }
         }
         public bool RfEnabled
@@ -605,7 +605,7 @@ namespace A10TXRemote.Models
 
         public void OnLTCTimecodeCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af3b-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.LTCTimecode);
             if (e?.Value == null || e.Value.Length != 6 || !Enum.IsDefined(typeof(EFrameRate), e.Value[4]))
                 return;
             int IntRep = BitConverter.ToInt32(e.Value, 0);
@@ -614,7 +614,7 @@ namespace A10TXRemote.Models
             OnPropertyChanged(FramerateProperty.PropertyName);
             LTCTimecodeDisplayable = e.Value[5] != 0;
             LTCTimecodeFresh = true;
-            StartCharacteristicReadbackTimeout("da13af3b-85ce-022f-75bf-f2bc0cae7f36", delegate
+            StartCharacteristicReadbackTimeout(BeldeNexUUIDs.LTCTimecode, delegate
             {
                 LTCTimecodeFresh = false;
             });
@@ -664,7 +664,7 @@ namespace A10TXRemote.Models
 
         public void OnBatteryLevelCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("00002a19-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.BatteryLevel);
             if (e?.Value == null || e.Value.Length != 1)
                 return;
             SetValue(BatteryLevelProperty, e.Value[0] / 100f);
@@ -723,7 +723,7 @@ namespace A10TXRemote.Models
 
         public void OnStandbyStateCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("0000af34-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.StandbyState);
             if (e?.Value == null || e.Value.Length != 1)
                 return;
             // We assume that if SetValue receives the value it sent, that it won't actually fire its value-changed event, and therefore won't update the TX unit.
@@ -753,7 +753,7 @@ namespace A10TXRemote.Models
                     return;
                 byte[] Arr = new byte[] { StandbyState ? (byte)0xac : (byte)0xab };
                 StandbyStateFresh = false;
-                WriteCharacteristic("0000af34-0000-1000-8000-00805f9b34fb", Arr);
+                WriteCharacteristic(BeldeNexUUIDs.StandbyState, Arr);
                 // Hack to suppress next state-change event here because the TX unit we're talking to doesn't report standby state updates
                 if (!value)
                     skipNextStandbyRead = true;
@@ -763,7 +763,7 @@ namespace A10TXRemote.Models
 
         public void OnLfCutCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("0000af38-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.LfCut);
             if (e?.Value == null || e.Value.Length != 1 || !Enum.IsDefined(typeof(ELfCut), e.Value[0]))
                 return;
             SetValue(LfCutProperty, (ELfCut)e.Value[0]);
@@ -785,7 +785,7 @@ namespace A10TXRemote.Models
                     return;
                 byte[] Arr = new byte[] { (byte)LfCut };
                 LfCutFresh = false;
-                WriteCharacteristic("0000af38-0000-1000-8000-00805f9b34fb", Arr);
+                WriteCharacteristic(BeldeNexUUIDs.LfCut, Arr);
             }
         }
         private static object LfCutCoerceValue(BindableObject bindable, object value)
@@ -828,7 +828,7 @@ namespace A10TXRemote.Models
 
         public void OnMuteStateCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af3d-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.MuteState);
             if (e?.Value == null || e.Value.Length != 2 || !Enum.IsDefined(typeof(EMuteState), e.Value[0]))
                 return;
             SetValue(MuteStateProperty, e.Value[1] == 0x01);
@@ -852,7 +852,7 @@ namespace A10TXRemote.Models
                 // The measurement mic has to be inserted for this to work
                 byte[] Arr = new byte[] { (byte)(MuteButtonEnabled ? 0x01 : 0x00), (byte)(MuteState ? 0x01 : 0x00) };
                 MuteStateFresh = false;
-                WriteCharacteristic("da13af3d-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                WriteCharacteristic(BeldeNexUUIDs.MuteState, Arr);
             }
         }
         public bool MuteButtonEnabled
@@ -898,7 +898,7 @@ namespace A10TXRemote.Models
 
         public void OnRecordStatusCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("da13af39-85ce-022f-75bf-f2bc0cae7f36");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.RecordStatus);
             if (e?.Value == null || e.Value.Length != 2 || !Enum.IsDefined(typeof(ERecordState), e.Value[0]))
                 return;
             SetValue(RecordStatusProperty, (ERecordState)e.Value[0]);
@@ -934,9 +934,9 @@ namespace A10TXRemote.Models
                         SetValue(RecordingProperty, value);
                         if (Recording == OldValue)
                             return;
-                        byte[] Arr = new byte[] { Recording ? (byte)0x02 : (byte)0x01 };
+                        byte[] Arr = new byte[] { Recording ? (byte)ERecordState.StartRecording : (byte)ERecordState.RecordOff };
                         RecordStatusFresh = false;
-                        WriteCharacteristic("da13af39-85ce-022f-75bf-f2bc0cae7f36", Arr);
+                        WriteCharacteristic(BeldeNexUUIDs.RecordStatus, Arr);
                     }
                     else
                     {
@@ -969,9 +969,9 @@ namespace A10TXRemote.Models
                 SetValue(RecordingProperty, value);
                 if (Recording == OldVal)
                     return;
-                byte[] Arr2 = new byte[] { Recording ? (byte)0x02 : (byte)0x01 };
+                byte[] Arr2 = new byte[] { Recording ? (byte)ERecordState.StartRecording : (byte)ERecordState.RecordOff };
                 RecordStatusFresh = false;
-                WriteCharacteristic("da13af39-85ce-022f-75bf-f2bc0cae7f36", Arr2);
+                WriteCharacteristic(BeldeNexUUIDs.RecordStatus, Arr2);
             }
         }
         private static object RecordStatusCoerceValue(BindableObject bindable, object value)
@@ -991,7 +991,7 @@ namespace A10TXRemote.Models
         /// </summary>
         public void OnUserGroupCharacteristicUpdated(object sender, CharacteristicReadEventArgs e)
         {
-            CancelCharacteristicReadbackTimeout("0000af36-0000-1000-8000-00805f9b34fb");
+            CancelCharacteristicReadbackTimeout(BeldeNexUUIDs.UserGroups);
             CanRequestUserGroup = true;
             UserGroup.HandleUpdate(e.Value);
         }
@@ -1001,7 +1001,7 @@ namespace A10TXRemote.Models
         public void WriteUserGroupCharacteristic(byte[] value)
         {
             CanRequestUserGroup = false;
-            WriteCharacteristic("0000af36-0000-1000-8000-00805f9b34fb", value);
+            WriteCharacteristic(BeldeNexUUIDs.UserGroups, value);
         }
         /// <summary>
         /// Writes the given data to the characteristic with the given UUID
