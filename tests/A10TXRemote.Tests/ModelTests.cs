@@ -17,15 +17,15 @@ namespace A10TXRemote.Tests
         public void RegionTurnsChannelsIntoFrequenciesAndBack()
         {
             var us = Region.RegionsByCode[ERegionCodes.X];
-            Assert.Equal(602200, us.AggregateFromChannelSubChannel(36, 1).Hz);
-            var exact = us.AggregateFromHz(606600);
+            Assert.Equal(602200, us.AggregateFromChannelSubChannel(36, 1).KHz);
+            var exact = us.AggregateFromKHz(606600);
             Assert.Equal((36, 12, false), (exact.Channel, exact.SubChannel, exact.FineTuned));
-            var fine = us.AggregateFromHz(606500);
+            var fine = us.AggregateFromKHz(606500);
             Assert.Equal((36, 11, true), (fine.Channel, fine.SubChannel, fine.FineTuned));
 
             var aus = Region.RegionsByCode[ERegionCodes.Y];
-            Assert.Equal(507100, aus.AggregateFromChannelSubChannel(25, 3).Hz);
-            var back = aus.AggregateFromHz(507100);
+            Assert.Equal(507100, aus.AggregateFromChannelSubChannel(25, 3).KHz);
+            var back = aus.AggregateFromKHz(507100);
             Assert.Equal((25, 3, false), (back.Channel, back.SubChannel, back.FineTuned));
         }
 
@@ -86,15 +86,15 @@ namespace A10TXRemote.Tests
         public void FrequencyStepsOf25WithinTheBand()
         {
             var unit = new TxUnit();
-            unit.FrequencyHz = 606510;
-            Assert.Equal(606500, unit.FrequencyHz);
+            unit.FrequencyKHz = 606510;
+            Assert.Equal(606500, unit.FrequencyKHz);
 
             Update(unit, "OnFrequencyCharacteristicUpdated", 0x38, 0x30, 0x09, 0, 3); // 602168, region X, band C
-            Assert.Equal(602150, unit.FrequencyHz);
-            unit.FrequencyHz = 700000;
-            Assert.Equal(693800, unit.FrequencyHz);
-            unit.FrequencyHz = 500000;
-            Assert.Equal(594200, unit.FrequencyHz);
+            Assert.Equal(602150, unit.FrequencyKHz);
+            unit.FrequencyKHz = 700000;
+            Assert.Equal(693800, unit.FrequencyKHz);
+            unit.FrequencyKHz = 500000;
+            Assert.Equal(594200, unit.FrequencyKHz);
         }
 
         [Fact]

@@ -4,14 +4,14 @@ namespace A10TXRemote.Models
     {
         public int Channel { get; set; }
         public int SubChannel { get; set; }
-        public int Hz { get; set; }
+        public int KHz { get; set; }
         public bool FineTuned { get; set; }
 
-        public FrequencyAggregate(int channel, int sub, int hz, bool fineTuned)
+        public FrequencyAggregate(int channel, int sub, int kHz, bool fineTuned)
         {
             Channel = channel;
             SubChannel = sub;
-            Hz = hz;
+            KHz = kHz;
             FineTuned = fineTuned;
         }
     }

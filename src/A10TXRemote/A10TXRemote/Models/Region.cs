@@ -26,34 +26,34 @@ namespace A10TXRemote.Models
         public int SubChannelsPerChannel;
         public int TotalChannels;
 
-        public Region(string regionName, int bandwidthMHz, int firstFreqHz, int offsetHz, int firstChannel)
+        public Region(string regionName, int bandwidthMHz, int firstFreqKHz, int offsetKHz, int firstChannel)
         {
             RegionName = regionName;
             ChannelBandwidth = bandwidthMHz * 1000;
-            FirstChannelFreq = firstFreqHz;
-            SubChannelOffset = offsetHz;
+            FirstChannelFreq = firstFreqKHz;
+            SubChannelOffset = offsetKHz;
             FirstChannelNumber = firstChannel;
             SubChannelsPerChannel = ChannelBandwidth / SubChannelBandwidth;
             TotalChannels = (DeviceMaxFreq - DeviceMinFreq) / ChannelBandwidth;
         }
 
-        public FrequencyAggregate AggregateFromHz(int Hz)
+        public FrequencyAggregate AggregateFromKHz(int kHz)
         {
-            int relativeHz = Hz - FirstChannelFreq;
-            int channel = (relativeHz - SubChannelOffset) / ChannelBandwidth;
-            int subFreqHz = (relativeHz - SubChannelOffset) % ChannelBandwidth;
-            int subChannel = subFreqHz / SubChannelBandwidth;
-            int fine = (subFreqHz % SubChannelBandwidth) / 25;
-            return new FrequencyAggregate(FirstChannelNumber + channel, subChannel + 1, Hz, fine != 0);
+            int relativeKHz = kHz - FirstChannelFreq;
+            int channel = (relativeKHz - SubChannelOffset) / ChannelBandwidth;
+            int subFreqKHz = (relativeKHz - SubChannelOffset) % ChannelBandwidth;
+            int subChannel = subFreqKHz / SubChannelBandwidth;
+            int fine = (subFreqKHz % SubChannelBandwidth) / 25;
+            return new FrequencyAggregate(FirstChannelNumber + channel, subChannel + 1, kHz, fine != 0);
         }
 
         public FrequencyAggregate AggregateFromChannelSubChannel(int channel, int subChannel)
         {
-            int Hz = FirstChannelFreq +
+            int kHz = FirstChannelFreq +
                 (channel - FirstChannelNumber) * ChannelBandwidth +
                 (subChannel - 1) * SubChannelBandwidth +
                 SubChannelOffset;
-            return new FrequencyAggregate(channel, subChannel, Hz, false);
+            return new FrequencyAggregate(channel, subChannel, kHz, false);
         }
 
         public static IDictionary<ERegionCodes, Region> RegionsByCode =

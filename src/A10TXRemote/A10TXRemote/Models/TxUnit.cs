@@ -336,13 +336,13 @@ namespace A10TXRemote.Models
             defaultBindingMode: BindingMode.OneWay
         );
 
-        public static readonly BindableProperty FrequencyHzProperty = BindableProperty.Create(
-            propertyName: nameof(FrequencyHz),
+        public static readonly BindableProperty FrequencyKHzProperty = BindableProperty.Create(
+            propertyName: nameof(FrequencyKHz),
             returnType: typeof(int),
             declaringType: typeof(int),
             defaultValue: default(int),
             defaultBindingMode: BindingMode.OneWay,
-            coerceValue: FrequencyHzCoerceValue
+            coerceValue: FrequencyKHzCoerceValue
         );
 
         public static readonly BindableProperty FrequencyBandProperty = BindableProperty.Create(
@@ -369,7 +369,7 @@ namespace A10TXRemote.Models
                 return;
             SetValue(FrequencyBandProperty, (EFrequencyBand)e.Value[4]);
             SetValue(FrequencyRegionProperty, (ERegionCodes)e.Value[3]);
-            SetValue(FrequencyHzProperty, (65536 * e.Value[2]) + (256 * e.Value[1]) + e.Value[0]);
+            SetValue(FrequencyKHzProperty, (65536 * e.Value[2]) + (256 * e.Value[1]) + e.Value[0]);
             FrequencyFresh = true;
         }
         public bool FrequencyFresh
@@ -390,19 +390,19 @@ namespace A10TXRemote.Models
             private set { SetValue(FrequencyRegionProperty, value); }
         }
 
-        public int FrequencyHz
+        public int FrequencyKHz
         {
-            get { return (int)GetValue(FrequencyHzProperty); }
+            get { return (int)GetValue(FrequencyKHzProperty); }
             set
             {
-                int OldVal = FrequencyHz;
-                SetValue(FrequencyHzProperty, value);
-                if (FrequencyHz == OldVal)
+                int OldVal = FrequencyKHz;
+                SetValue(FrequencyKHzProperty, value);
+                if (FrequencyKHz == OldVal)
                     return;
                 byte[] Arr = new byte[5];
-                Arr[0] = (byte)(FrequencyHz & 0xff);
-                Arr[1] = (byte)(FrequencyHz >> 8 & 0xff);
-                Arr[2] = (byte)(FrequencyHz >> 16 & 0xff);
+                Arr[0] = (byte)(FrequencyKHz & 0xff);
+                Arr[1] = (byte)(FrequencyKHz >> 8 & 0xff);
+                Arr[2] = (byte)(FrequencyKHz >> 16 & 0xff);
                 Arr[3] = 0x00;
                 Arr[4] = 0x00;
                 FrequencyFresh = false;
@@ -410,7 +410,7 @@ namespace A10TXRemote.Models
             }
         }
 
-        private static object FrequencyHzCoerceValue(BindableObject bindable, object value)
+        private static object FrequencyKHzCoerceValue(BindableObject bindable, object value)
         {
             TxUnit unit = bindable as TxUnit;
             int IntValue = (int)value;

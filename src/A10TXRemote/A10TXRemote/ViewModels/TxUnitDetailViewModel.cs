@@ -88,7 +88,7 @@ namespace A10TXRemote.ViewModels
 
             // Populate Lists/Pickers correctly for Edit
             if (item != null)
-                updateFrequencyPickers(item, new System.ComponentModel.PropertyChangedEventArgs(TxUnit.FrequencyHzProperty.PropertyName));
+                updateFrequencyPickers(item, new System.ComponentModel.PropertyChangedEventArgs(TxUnit.FrequencyKHzProperty.PropertyName));
         }
 
         public int ChannelIndex
@@ -103,7 +103,7 @@ namespace A10TXRemote.ViewModels
 
                 FrequencyAggregate agg = Region.RegionsByCode[Unit.FrequencyRegion].AggregateFromChannelSubChannel(
                     int.Parse(Channels[ChannelIndex]), int.Parse(SubChannels[SubChannelIndex]));
-                Unit.FrequencyHz = agg.Hz;
+                Unit.FrequencyKHz = agg.KHz;
             }
         }
 
@@ -119,7 +119,7 @@ namespace A10TXRemote.ViewModels
 
                 FrequencyAggregate agg = Region.RegionsByCode[Unit.FrequencyRegion].AggregateFromChannelSubChannel(
                     int.Parse(Channels[ChannelIndex]), int.Parse(SubChannels[SubChannelIndex]));
-                Unit.FrequencyHz = agg.Hz;
+                Unit.FrequencyKHz = agg.KHz;
             }
         }
 
@@ -266,21 +266,21 @@ namespace A10TXRemote.ViewModels
             TxUnit updated = sender as TxUnit;
             if (e.PropertyName == TxUnit.FrequencyRegionProperty.PropertyName ||
                 e.PropertyName == TxUnit.FrequencyBandProperty.PropertyName ||
-                e.PropertyName == TxUnit.FrequencyHzProperty.PropertyName)
+                e.PropertyName == TxUnit.FrequencyKHzProperty.PropertyName)
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (updated.FrequencyRegion == (ERegionCodes)TxUnit.FrequencyRegionProperty.DefaultValue ||
                     updated.FrequencyBand == (EFrequencyBand)TxUnit.FrequencyBandProperty.DefaultValue ||
-                    updated.FrequencyHz == (int)TxUnit.FrequencyHzProperty.DefaultValue)
+                    updated.FrequencyKHz == (int)TxUnit.FrequencyKHzProperty.DefaultValue)
                         return;
 
                     Region region = Region.RegionsByCode[updated.FrequencyRegion];
                     FrequencyBand band = FrequencyBand.BandsByCode[updated.FrequencyBand];
-                    FrequencyAggregate agg = region.AggregateFromHz(updated.FrequencyHz);
+                    FrequencyAggregate agg = region.AggregateFromKHz(updated.FrequencyKHz);
 
-                    int aggMinChannel = region.AggregateFromHz(band.MinFreq).Channel;
-                    int aggMaxChannel = region.AggregateFromHz(band.MaxFreq).Channel;
+                    int aggMinChannel = region.AggregateFromKHz(band.MinFreq).Channel;
+                    int aggMaxChannel = region.AggregateFromKHz(band.MaxFreq).Channel;
 
                     Channels.Clear();
                     for (int iCh = aggMinChannel; iCh <= aggMaxChannel; iCh++)
@@ -288,8 +288,8 @@ namespace A10TXRemote.ViewModels
 
                     int subChMin = 1;
                     int subChMax = region.SubChannelsPerChannel;
-                    if (agg.Channel == aggMinChannel) subChMin = region.AggregateFromHz(band.MinFreq).SubChannel;
-                    else if (agg.Channel == aggMaxChannel) subChMax = region.AggregateFromHz(band.MaxFreq).SubChannel;
+                    if (agg.Channel == aggMinChannel) subChMin = region.AggregateFromKHz(band.MinFreq).SubChannel;
+                    else if (agg.Channel == aggMaxChannel) subChMax = region.AggregateFromKHz(band.MaxFreq).SubChannel;
                     SubChannels.Clear();
                     for (int iSubCh = subChMin; iSubCh <= subChMax; iSubCh++)
                         SubChannels.Add(iSubCh.ToString(chSubChFormatStr));

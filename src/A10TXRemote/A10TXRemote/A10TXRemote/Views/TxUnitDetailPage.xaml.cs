@@ -28,7 +28,7 @@ namespace A10TXRemote
 			initialize();
 
 			XamlFriendlyName.Text = viewModel.Unit.UnitNameLabel;
-			XamlFriendlyFrequency.Text = (viewModel.Unit.FrequencyHz/1000.0).ToString(freqFormatString);
+			XamlFriendlyFrequency.Text = (viewModel.Unit.FrequencyKHz/1000.0).ToString(freqFormatString);
 		}
 
 		void initialize()
@@ -45,9 +45,9 @@ namespace A10TXRemote
 					XamlFriendlyName.Text = (sender as TxUnit).UnitNameLabel;
 				}
 
-				if (e.PropertyName == TxUnit.FrequencyHzProperty.PropertyName)
+				if (e.PropertyName == TxUnit.FrequencyKHzProperty.PropertyName)
 				{
-					XamlFriendlyFrequency.Text = ((sender as TxUnit).FrequencyHz / 1000.0).ToString(freqFormatString);
+					XamlFriendlyFrequency.Text = ((sender as TxUnit).FrequencyKHz / 1000.0).ToString(freqFormatString);
 					XamlFriendlyFrequency.TextColor = viewModel.FineTuned ? Color.Red : Color.FromHex("00687F");
 				}
 			});
@@ -89,7 +89,7 @@ namespace A10TXRemote
 					Entry entry = sender as Entry;
 					if (entry != null)
 					{
-						entry.Text = (viewModel.Unit.FrequencyHz/1000.0).ToString(freqFormatString);
+						entry.Text = (viewModel.Unit.FrequencyKHz/1000.0).ToString(freqFormatString);
 					}
 				});
 			});
@@ -97,16 +97,16 @@ namespace A10TXRemote
 
 		void FrequencyEditingCompleted(object sender, EventArgs e)
 		{
-			double kHz;
-			if (!double.TryParse((sender as Entry).Text, out kHz))
+			double MHz;
+			if (!double.TryParse((sender as Entry).Text, out MHz))
 			{
 				(sender as Entry).Text = string.Empty;
 				return;
 			}
-			int newFreqHz = (int)(kHz * 1000d + 0.5);
-			viewModel.Unit.FrequencyHz = newFreqHz;
-			kHz = (double)viewModel.Unit.FrequencyHz / 1000.0d;
-			(sender as Entry).Text = kHz.ToString(freqFormatString);
+			int newFreqKHz = (int)(MHz * 1000d + 0.5);
+			viewModel.Unit.FrequencyKHz = newFreqKHz;
+			MHz = (double)viewModel.Unit.FrequencyKHz / 1000.0d;
+			(sender as Entry).Text = MHz.ToString(freqFormatString);
 		}
 	}
 }
