@@ -32,9 +32,9 @@ namespace A10TXRemote.Models
         private int Sec;
         private int Frame;
 
-        private static readonly UInt16[] rFactors = new[] { (UInt16)1001, (UInt16)1, (UInt16)1, (UInt16)1001, (UInt16)1000, (UInt16)1, (UInt16)1 };
-        private static readonly UInt16[] mFactors = new[] { (UInt16)1000, (UInt16)1, (UInt16)1, (UInt16)1000, (UInt16)999, (UInt16)1, (UInt16)1 };
-        private static readonly UInt32[] fpsMap = new[] { (UInt32)24, (UInt32)24, (UInt32)25, (UInt32)30, (UInt32)30, (UInt32)30, (UInt32)30 };
+        private static readonly UInt16[] rFactors = new UInt16[] { 1001, 1, 1, 1001, 1000, 1, 1 };
+        private static readonly UInt16[] mFactors = new UInt16[] { 1000, 1, 1, 1000, 999, 1, 1 };
+        private static readonly UInt32[] fpsMap = new UInt32[] { 24, 24, 25, 30, 30, 30, 30 };
 
         private DateTime lastUpdated;
         private UInt32 framesSinceUpdate;
@@ -88,9 +88,9 @@ namespace A10TXRemote.Models
             {
                 remainder = frames / _fps;
                 Frame = (int)(frames - (remainder * _fps));
-                Hour = (int)(remainder / (UInt32)3600);
+                Hour = (int)(remainder / 3600);
                 remainder -= (UInt32)(Hour * 3600);
-                Min = (int)(remainder / (UInt32)60);
+                Min = (int)(remainder / 60);
                 remainder -= (UInt32)(Min * 60);
                 Sec = (int)remainder;
             }
@@ -128,7 +128,7 @@ namespace A10TXRemote.Models
             {
                 return 0;
             }
-            return (UInt32)(((Int64)msec * (Int64)fpsMap[(byte)fr] * (Int64)mFactors[(byte)fr]) / (UInt32)(rFactors[(byte)fr] * 1000));
+            return (UInt32)(((Int64)msec * fpsMap[(byte)fr] * mFactors[(byte)fr]) / (UInt32)(rFactors[(byte)fr] * 1000));
         }
 
         private void AddFrames(uint numFrames)

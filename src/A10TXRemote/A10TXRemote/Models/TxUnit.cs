@@ -69,11 +69,11 @@ namespace A10TXRemote.Models
 
         private void UpdateRSSI(Object state)
         {
-            double rssiStayed = Clampers.Clamp(BtDevice.Rssi, rssiLowerBound, rssiUpperBound);
+            double clampedRssi = Clampers.Clamp(BtDevice.Rssi, rssiLowerBound, rssiUpperBound);
 
-            double exp = ((rssiStayed - rssiLowerBound) / (rssiUpperBound - rssiLowerBound)) * 2 + 1;
-            double v1 = (Math.Pow(Math.E, exp) - Math.E) / 20 + .05;
-            double sigLevel = Clampers.Clamp(v1, 0.0, 1.0);
+            double exp = ((clampedRssi - rssiLowerBound) / (rssiUpperBound - rssiLowerBound)) * 2 + 1;
+            double unclampedSigLevel = (Math.Pow(Math.E, exp) - Math.E) / 20 + .05;
+            double sigLevel = Clampers.Clamp(unclampedSigLevel, 0.0, 1.0);
 
             levelLpf.Enqueue((float)sigLevel);
 
@@ -658,7 +658,7 @@ namespace A10TXRemote.Models
             propertyName: nameof(BatteryLevel),
             returnType: typeof(float),
             declaringType: typeof(float),
-            defaultValue: (float)0,
+            defaultValue: 0f,
             defaultBindingMode: BindingMode.OneWay
         );
 

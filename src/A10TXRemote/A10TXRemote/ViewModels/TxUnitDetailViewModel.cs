@@ -152,7 +152,7 @@ namespace A10TXRemote.ViewModels
 
         public bool PadVisible
         {
-            get { return (bool)(Unit?.Pad.HasFlag(EPad.Enabled)); }
+            get { return Unit.Pad.HasFlag(EPad.Enabled); }
         }
 
         public bool GainValid
@@ -160,10 +160,10 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.GainFresh == true &&
+                    Unit.GainFresh == true &&
                     TxIsBusy != true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
@@ -172,9 +172,9 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.RecordStatusFresh == true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.RecordStatusFresh == true &&
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
@@ -183,9 +183,9 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.MuteStateFresh == true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.MuteStateFresh == true &&
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
@@ -194,10 +194,10 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.LfCutFresh == true &&
+                    Unit.LfCutFresh == true &&
                     TxIsBusy != true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
@@ -206,12 +206,12 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.FrequencyFresh == true &&
+                    Unit.FrequencyFresh == true &&
                     TxIsBusy != true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true &&
-                    (bool)Unit?.Recording == false &&
-                    (bool)Unit?.RecordStatusFresh != false;
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true &&
+                    Unit.Recording == false &&
+                    Unit.RecordStatusFresh != false;
             }
         }
 
@@ -220,10 +220,10 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.RfPowerFresh == true &&
+                    Unit.RfPowerFresh == true &&
                     TxIsBusy != true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
@@ -232,21 +232,21 @@ namespace A10TXRemote.ViewModels
             get
             {
                 return
-                    (bool)Unit?.CanRequestUserGroup == true &&
+                    Unit.CanRequestUserGroup == true &&
                     TxIsBusy != true &&
-                    (bool)Unit?.StandbyState == false &&
-                    (bool)Unit?.StandbyStateFresh == true;
+                    Unit.StandbyState == false &&
+                    Unit.StandbyStateFresh == true;
             }
         }
 
         public bool CanEditFriendyName
         {
-            get { return (bool)Unit?.UnitNameLabelFresh == true && (bool)Unit?.UserGroupIsActive == false; }
+            get { return Unit.UnitNameLabelFresh == true && Unit.UserGroupIsActive == false; }
         }
 
         public bool IsFrequencyVisible
         {
-            get { return !(bool)Unit?.UserGroupIsActive; }
+            get { return !Unit.UserGroupIsActive; }
         }
 
         public bool TxIsBusy

@@ -105,7 +105,7 @@ namespace A10TXRemote
 			}
 			int newFreqKHz = (int)(MHz * 1000d + 0.5);
 			viewModel.Unit.FrequencyKHz = newFreqKHz;
-			MHz = (double)viewModel.Unit.FrequencyKHz / 1000.0d;
+			MHz = viewModel.Unit.FrequencyKHz / 1000.0d;
 			(sender as Entry).Text = MHz.ToString(freqFormatString);
 		}
 	}
