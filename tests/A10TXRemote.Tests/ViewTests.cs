@@ -7,7 +7,7 @@ using Xunit;
 
 namespace A10TXRemote.Tests
 {
-    // The app as the start shows it, shared by the view tests as by one user doing one job after another.
+    // The app as the start shows it, shared by the view tests as by one user doing one thing after another.
     public class AppFixture
     {
         public readonly App App = Ui.Run(() =>
@@ -19,7 +19,7 @@ namespace A10TXRemote.Tests
         });
     }
 
-    // One test a job, acting as a user through the pages, against the simulated units of test-units.json.
+    // Tests that act as a user through the pages, against the simulated units of test-units.json.
     public class ViewTests : IClassFixture<AppFixture>
     {
         readonly TabbedPage tabs;
